@@ -387,7 +387,7 @@ namespace GALTENEX
                 _hasFeedback = false;
 
             _health.SetState(!connected
-                ? PackageHealth.Disconnected
+                ? PackageHealth.Offline
                 : _hasFeedback ? PackageHealth.Ready : PackageHealth.Starting);
 
             if (_connected == connected)
@@ -1366,7 +1366,7 @@ namespace GALTENEX
                 UpdateUiFromFeedback(ac, zone);
                 RaiseFeedbackEventsIfChanged(ac, zone);
                 _hasFeedback = true;
-                _health.SetState(_connected ? PackageHealth.Ready : PackageHealth.Disconnected);
+                _health.SetState(_connected ? PackageHealth.Ready : PackageHealth.Offline);
             }
         }
 

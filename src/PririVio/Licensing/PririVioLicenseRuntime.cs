@@ -120,8 +120,8 @@ namespace PririVio.Licensing
                         new PririVioDiagnosticsReporter(client, driverVersion, webPort, log) :
                         new PririVioDiagnosticsReporter(exchange, log,
                             definition.Transport == TelemetryTransport.AuthenticatedV2 ?
-                                PririVioDiagnosticsReporter.ExchangeTransport.HttpsV2 :
-                                PririVioDiagnosticsReporter.ExchangeTransport.LegacyPlain);
+                                PririVioDiagnosticsReporter.ExchangeTransport.SignedV2 :
+                                PririVioDiagnosticsReporter.ExchangeTransport.LegacyUnsigned);
                     if (exchange != null) client.ConfirmRuntimeRestriction = exchange.ConfirmRestriction;
                     shared = new SharedPackage
                     {
