@@ -154,6 +154,7 @@ namespace Crestron.SimplSharp.CrestronSockets
                 if (_listener == null)
                 {
                     TcpListener created = new TcpListener(_address, _port);
+                    created.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     try { created.Start(); }
                     catch (SocketException) { return SocketErrorCodes.SOCKET_CONNECTION_FAILED; }
                     _listener = created;

@@ -92,7 +92,7 @@ namespace Crestron.RAD.Common.Interfaces.ExtensionDevice
     public sealed class PropertyValue<T> : IPropertyValue, IChangeTracked
     {
         private T _value;
-        private bool _changed;
+        private bool _changed = true;
         internal PropertyValue(string key) { Key = key; }
         public string Key { get; private set; }
         public object ObjectValue { get { return _value; } }
