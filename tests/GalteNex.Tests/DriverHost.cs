@@ -44,6 +44,14 @@ namespace GalteNex.Tests
             return string.Empty;
         }
 
+        /// <summary>Connects and waits for the first snapshot to be shown.</summary>
+        public DriverHost ConnectLive()
+        {
+            Device.Connect();
+            WaitFor(() => Text("commandFeedback") == "LIVE • Feedback synchronized", "live feedback");
+            return this;
+        }
+
         public string Text(string key)
         {
             object value;

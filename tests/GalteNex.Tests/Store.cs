@@ -1,0 +1,31 @@
+using System.IO;
+using Newtonsoft.Json.Linq;
+
+namespace GalteNex.Tests
+{
+    /// <summary>The licence store the driver keeps on the processor; tests clean up what they change.</summary>
+    internal static class Store
+    {
+        public const string Directory = "/user/ThirdPartyDrivers/Storage/PririVioLicensing";
+        public const string Receipt = Directory + "/GALTENEX.license.v4.json";
+
+        public static void Clear()
+        {
+            if (!System.IO.Directory.Exists(Directory)) return;
+            foreach (string file in System.IO.Directory.GetFiles(Directory, "GALTENEX*")) File.Delete(file);
+        }
+
+        /// <summary>Edits the saved trial time by hand, in the receipt and its backup.</summary>
+        public static void Alter()
+        {
+            foreach (string file in new[] { Receipt, Receipt + ".bak" })
+            {
+                if (!File.Exists(file)) continue;
+                JObject record = JObject.Parse(File.ReadAllText(file));
+                record["trial_elapsed_ms"] = 0;
+                record["trial_consumed"] = !(bool)record["trial_consumed"];
+                File.WriteAllText(file, record.ToString());
+            }
+        }
+    }
+}
