@@ -313,7 +313,7 @@ namespace PririVio.Licensing
         /// <summary>
         /// Moves every counter on by the uptime since the last tick: trial time while the trial
         /// runs, lease and grace while a receipt is held, and the validation, persistence and
-        /// trusted-time countdowns.
+        /// trusted-time countdowns, queueing a renewal or a trusted-time sync when theirs runs out.
         /// </summary>
         private void AdvanceCountersLocked()
         {
@@ -332,6 +332,9 @@ namespace PririVio.Licensing
             if (_validationRemainingMs != long.MaxValue) _validationRemainingMs = Math.Max(0L, _validationRemainingMs - elapsed);
             if (_paidPersistRemainingMs != long.MaxValue) _paidPersistRemainingMs = Math.Max(0L, _paidPersistRemainingMs - elapsed);
             if (_trustedTimeRemainingMs != long.MaxValue) _trustedTimeRemainingMs = Math.Max(0L, _trustedTimeRemainingMs - elapsed);
+            // A countdown that reaches zero starts its work; each sets its next countdown when done.
+            if (_validationRemainingMs == 0) { _validationRemainingMs = long.MaxValue; QueueValidation(); }
+            if (_trustedTimeRemainingMs == 0) QueueTrustedTimeSync();
         }
 
         private static long DurationMilliseconds(DateTime from, DateTime to)
