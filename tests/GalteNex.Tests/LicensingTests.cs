@@ -131,13 +131,17 @@ namespace GalteNex.Tests
         public void DiagnosticsRecordTheFailedSendAndBackOff()
         {
             var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
-            using (PririVioLicenseRuntime runtime = PririVioLicenseRuntime.Acquire("GALTENEX_DIAG", "Diagnostics", "1.0", 48192, log.Enqueue))
+            using (PririVioLicenseClient client = new PririVioLicenseClient("GALTENEX_DIAG", "Diagnostics", "1.0"))
+            using (PririVioDiagnosticsReporter reporter = new PririVioDiagnosticsReporter(client, "1.0", 48192, log.Enqueue))
             {
-                runtime.SendDiagnosticsNow();
-                DriverHost.WaitFor(() => log.Any(l => l.StartsWith("PririVio telemetry failed", StringComparison.Ordinal)), "the failed send", 20000);
-                runtime.SendDiagnosticsNow();
-                System.Threading.Thread.Sleep(1500);
-                Assert.Single(log, l => l.Contains("telemetry"));
+                reporter.SendNow();
+                DriverHost.WaitFor(() => reporter.GetDebugStatus().Contains("Sending=False") &&
+                    log.Any(l => l.StartsWith("PririVio telemetry failed", StringComparison.Ordinal)), "the failed send", 20000);
+                string status = reporter.GetDebugStatus();
+                Assert.Contains("Attempted=True Outcome=HTTPS_", status);
+                Assert.InRange(int.Parse(Regex.Match(status, "NextRetrySeconds=([0-9]+)").Groups[1].Value), 240, 300);
+                reporter.SendNow();
+                Assert.Contains("Sending=False", reporter.GetDebugStatus());
             }
             Store.Clear();
         }

@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
 
 namespace GalteNex.Tests
@@ -8,6 +11,22 @@ namespace GalteNex.Tests
     {
         public const string Directory = "/user/ThirdPartyDrivers/Storage/PririVioLicensing";
         public const string Receipt = Directory + "/GALTENEX.license.v4.json";
+
+        private static readonly Dictionary<string, byte[]> Kept = new Dictionary<string, byte[]>();
+
+        /// <summary>The state saved before the tests ran is set aside, and put back when they end.</summary>
+        [ModuleInitializer]
+        internal static void KeepWhatWasThere()
+        {
+            if (System.IO.Directory.Exists(Directory))
+                foreach (string file in System.IO.Directory.GetFiles(Directory, "GALTENEX*")) Kept[file] = File.ReadAllBytes(file);
+            Clear();
+            AppDomain.CurrentDomain.ProcessExit += delegate
+            {
+                Clear();
+                foreach (KeyValuePair<string, byte[]> file in Kept) File.WriteAllBytes(file.Key, file.Value);
+            };
+        }
 
         public static void Clear()
         {
