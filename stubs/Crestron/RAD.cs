@@ -37,6 +37,7 @@ namespace Crestron.RAD.Common
 
 namespace Crestron.RAD.Common.Enums
 {
+    /// <summary>The driver imports this namespace but uses none of its types; a namespace needs one.</summary>
     internal static class NamespaceAnchor { }
 }
 
