@@ -284,7 +284,6 @@ namespace Crestron.RAD.DeviceTypes.ExtensionDevice
         // The host's side: what the processor calls on a loaded extension driver.
         public IOperationResult HostCommand(string command, params string[] parameters) { return DoCommand(command, parameters); }
         public IOperationResult HostSetProperty<T>(string propertyKey, T value) { return SetDriverPropertyValue(propertyKey, value); }
-        public IOperationResult HostSetObjectProperty<T>(string objectId, string propertyKey, T value) { return SetDriverPropertyValue(objectId, propertyKey, value); }
 
         /// <summary>Labels of the methods marked ProgrammableOperation, public or not.</summary>
         public string[] HostOperations()
