@@ -48,46 +48,48 @@ namespace GalteNex.Tests
 
         private static void Serve(TcpListener listener, byte[] body, string framing)
         {
-            while (true)
+            try
             {
-                TcpClient client;
-                try { client = listener.AcceptTcpClient(); }
-                catch (SocketException) { return; }
-                using (client)
+                while (true)
                 {
-                    NetworkStream stream = client.GetStream();
-                    byte[] request = new byte[4096];
-                    stream.Read(request, 0, request.Length);
-                    MemoryStream reply = new MemoryStream();
-                    Action<string> text = s => { byte[] b = Encoding.ASCII.GetBytes(s); reply.Write(b, 0, b.Length); };
-                    if (framing == "chunked")
+                    using (TcpClient client = listener.AcceptTcpClient())
                     {
-                        int half = body.Length / 2;
-                        text("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n" + half.ToString("X") + ";part=1\r\n");
-                        reply.Write(body, 0, half);
-                        text("\r\n" + (body.Length - half).ToString("x") + "\r\n");
-                        reply.Write(body, half, body.Length - half);
-                        text("\r\n0\r\n\r\n");
+                        NetworkStream stream = client.GetStream();
+                        byte[] request = new byte[4096];
+                        stream.Read(request, 0, request.Length);
+                        MemoryStream reply = new MemoryStream();
+                        Action<string> text = s => { byte[] b = Encoding.ASCII.GetBytes(s); reply.Write(b, 0, b.Length); };
+                        if (framing == "chunked")
+                        {
+                            int half = body.Length / 2;
+                            text("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n" + half.ToString("X") + ";part=1\r\n");
+                            reply.Write(body, 0, half);
+                            text("\r\n" + (body.Length - half).ToString("x") + "\r\n");
+                            reply.Write(body, half, body.Length - half);
+                            text("\r\n0\r\n\r\n");
+                        }
+                        else if (framing == "length")
+                        {
+                            text("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n");
+                            reply.Write(body, 0, body.Length);
+                            text("trailing bytes past the length");
+                        }
+                        else
+                        {
+                            text("HTTP/1.1 200 OK\r\nConnection: close\r\n\r\n");
+                            reply.Write(body, 0, body.Length);
+                        }
+                        // Sent in two writes so the driver reads the reply in more than one piece.
+                        byte[] all = reply.ToArray();
+                        stream.Write(all, 0, 40);
+                        stream.Flush();
+                        Thread.Sleep(50);
+                        stream.Write(all, 40, all.Length - 40);
                     }
-                    else if (framing == "length")
-                    {
-                        text("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n");
-                        reply.Write(body, 0, body.Length);
-                        text("trailing bytes past the length");
-                    }
-                    else
-                    {
-                        text("HTTP/1.1 200 OK\r\nConnection: close\r\n\r\n");
-                        reply.Write(body, 0, body.Length);
-                    }
-                    // Sent in two writes so the driver reads the reply in more than one piece.
-                    byte[] all = reply.ToArray();
-                    stream.Write(all, 0, 40);
-                    stream.Flush();
-                    Thread.Sleep(50);
-                    stream.Write(all, 40, all.Length - 40);
                 }
             }
+            // The test ends: the listener stops, or the driver leaves in the middle of a reply.
+            catch (Exception e) when (e is SocketException || e is InvalidOperationException || e is IOException) { }
         }
     }
 }
