@@ -92,11 +92,18 @@ namespace GALTENEX
                     cacheFresh = (DateTime.UtcNow - _lastSnapshotUtc).TotalMilliseconds <= SubscriberCacheFreshMs;
             }
 
-            // Callbacks run on the thread pool outside the lock, carrying the epoch read here.
+            // Callbacks run on the thread pool outside the lock, carrying the epoch read here. The
+            // connection state is read again inside the subscriber's dispatch, so a snapshot that got
+            // there first is not followed by a stale "disconnected".
             long epoch = subscriber.CurrentEpoch;
             ThreadPool.QueueUserWorkItem(delegate
             {
-                subscriber.OnSiteConnectionChanged(connected, epoch);
+                subscriber.TryDispatch(epoch, delegate
+                {
+                    bool now;
+                    lock (_sync) { now = _lastConnected; }
+                    subscriber.OnSiteConnectionChanged(now, epoch);
+                });
                 if (cached != null && connected && cacheFresh)
                     subscriber.OnSiteSnapshot(cached, epoch);
             });
