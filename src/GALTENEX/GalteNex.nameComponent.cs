@@ -515,7 +515,8 @@ namespace GALTENEX
     internal static class MyAirSiteHub
     {
         /// <summary>
-        /// Guards only the dictionary. Session calls are made outside it.
+        /// Guards the dictionary, and a registration, so that a session being removed takes no new
+        /// subscriber. Other session calls are made outside it.
         /// </summary>
         private static readonly object Sync = new object();
         /// <summary>
@@ -537,8 +538,8 @@ namespace GALTENEX
                     session = new MyAirSiteSession(key);
                     Sessions[key] = session;
                 }
+                session.Register(subscriber);
             }
-            session.Register(subscriber);
         }
 
         internal static void Unregister(string ipAddress, Device_Name_Transport subscriber)

@@ -90,6 +90,8 @@ namespace GALTENEX
                 cached = _lastSnapshot;
                 if (cached != null && _lastSnapshotUtc != DateTime.MinValue)
                     cacheFresh = (DateTime.UtcNow - _lastSnapshotUtc).TotalMilliseconds <= SubscriberCacheFreshMs;
+                // A snapshot too old to hand over is published again by the poll below, changed or not.
+                if (!cacheFresh) _lastAirconFingerprint = null;
             }
 
             // Callbacks run on the thread pool outside the lock, carrying the epoch read here. The

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Crestron.RAD.Common;
 using Crestron.RAD.DeviceTypes.ExtensionDevice;
 using GALTENEX;
@@ -192,11 +194,26 @@ namespace GalteNex.Tests
         {
             using (Site site = new Site())
             using (DriverHost unit = DriverHost.Create(site.Address).ConnectLive())
-            using (DriverHost zone = DriverHost.Create(site.Address, zone: "1").ConnectLive())
             {
-                Assert.Equal(2, SiteSubscribers(site.Address));
-                zone.Device.HostRunOperation("PowerOn");
-                DriverHost.WaitFor(() => unit.Text("tileStatus") == "ON • COOL • 24C", "the unit driver to see the zone's command");
+                // A driver that joins when the shared snapshot is over 3 s old and unchanged still gets it.
+                Thread.Sleep(3500);
+                using (DriverHost zone = DriverHost.Create(site.Address, zone: "1").ConnectLive())
+                {
+                    Assert.Equal(2, SiteSubscribers(site.Address));
+                    zone.Device.HostRunOperation("PowerOn");
+                    DriverHost.WaitFor(() => unit.Text("tileStatus") == "ON • COOL • 24C", "the unit driver to see the zone's command");
+
+                    // A driver that starts while the site's only other driver stops joins a live session.
+                    for (int i = 0; i < 2000; i++)
+                    {
+                        zone.Device.Transport.Stop();
+                        using (Barrier together = new Barrier(2))
+                            Task.WaitAll(Task.Run(() => { together.SignalAndWait(); unit.Device.Transport.Stop(); }),
+                                Task.Run(() => { together.SignalAndWait(); zone.Device.Transport.Start(); }));
+                        Assert.Equal(1, SiteSubscribers(site.Address));
+                        unit.Device.Transport.Start();
+                    }
+                }
             }
         }
 
