@@ -1584,11 +1584,13 @@ namespace GALTENEX
                     // The expected airflow is already a multiple of 5, as FlowValue is.
                     confirmed = FlowValue == _pendingUiExpectedNumber;
                     break;
+                // ACTemp and ZoneTemp are set before the send, so the targets compare with what the
+                // unit last reported.
                 case PendingUiCommandKind.AcTemperature:
-                    confirmed = ACTemp == _pendingUiExpectedNumber;
+                    confirmed = _lastAc != null && ClampTemperature((int)Math.Round(_lastAc.Info.SetTemp)) == _pendingUiExpectedNumber;
                     break;
                 case PendingUiCommandKind.ZoneTemperature:
-                    confirmed = ZoneTemp == _pendingUiExpectedNumber;
+                    confirmed = _lastZone != null && ClampTemperature((int)Math.Round(_lastZone.SetTemp)) == _pendingUiExpectedNumber;
                     break;
             }
 

@@ -135,7 +135,7 @@ namespace GALTENEX
                 while (retained.Count > 0) _commandQueue.Enqueue(retained.Dequeue());
 
                 // The in-flight request is abandoned if this subscriber owns it or no subscriber
-                // remains. Its socket is closed outside the lock.
+                // remains, and the next queued request starts. Its socket is closed outside the lock.
                 if (_current != null && (ReferenceEquals(_current.Owner, subscriber) || _subscribers.Count == 0))
                 {
                     abandoned = _client;
@@ -145,6 +145,7 @@ namespace GALTENEX
                     _pollInFlight = false;
                     _rx.SetLength(0L);
                     _requestTimeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    QueueNextRequest();
                 }
 
                 if (_subscribers.Count == 0)
