@@ -61,8 +61,8 @@ namespace GALTENEX
         /// Each label binds a ProgrammableOperation to the matching ProgrammableEvent and
         /// TriggeredBy, so renaming one constant changes both bindings.
         /// </summary>
-        private const string Zone_Open_Lanel = @"PowerOn";
-        private const string Zone_Close_Lanel = @"PowerOff";
+        private const string Zone_Open_Label = @"PowerOn";
+        private const string Zone_Close_Label = @"PowerOff";
         private const string Zone_Fan_Low = @"FanLow";
         private const string Zone_Fan_Medium = @"FanMedium";
         private const string Zone_Fan_High = @"FanHigh";
@@ -721,12 +721,12 @@ namespace GALTENEX
         #endregion
 
         #region Events
-        [ProgrammableEvent(Zone_Open_Lanel)]
-        [TriggeredBy(Zone_Open_Lanel)]
+        [ProgrammableEvent(Zone_Open_Label)]
+        [TriggeredBy(Zone_Open_Label)]
         public event EventHandler<ZoneStatusEventArgs> EventZoneOn;
 
-        [ProgrammableEvent(Zone_Close_Lanel)]
-        [TriggeredBy(Zone_Close_Lanel)]
+        [ProgrammableEvent(Zone_Close_Label)]
+        [TriggeredBy(Zone_Close_Label)]
         public event EventHandler<ZoneStatusEventArgs> EventZoneOff;
 
         [ProgrammableEvent(Zone_Fan_Low)]
@@ -778,13 +778,13 @@ namespace GALTENEX
         #endregion
 
         #region Programming commands
-        [ProgrammableOperation(Zone_Open_Lanel)]
+        [ProgrammableOperation(Zone_Open_Label)]
         public void OpenZone()
         {
             SetPowerInternal(true);
         }
 
-        [ProgrammableOperation(Zone_Close_Lanel)]
+        [ProgrammableOperation(Zone_Close_Label)]
         public void CloseZone()
         {
             SetPowerInternal(false);
