@@ -32,8 +32,8 @@ namespace PririVio.Licensing
                         // Accepts a top-level GeneralInformation object or one nested under
                         // CrestronSerialDeviceApi; anything else is skipped.
                         var information = payload["GeneralInformation"] ?? payload["CrestronSerialDeviceApi"]?["GeneralInformation"];
-                        if (information is JObject values_)
-                            values[resourceName] = values_;
+                        if (information is JObject section)
+                            values[resourceName] = section;
                     }
                 }
                 catch
