@@ -168,7 +168,7 @@ namespace PririVio.Licensing {
                 x.NextAutomaticCheckMinutes = _licenseChecks == null || _licenseChecks.RemainingMilliseconds < 0 ? -1 : RemainingMinutesFromMilliseconds(_licenseChecks.RemainingMilliseconds);
                 x.CloudRecoveryProblem = _cloudRecoveryProblem;
                 x.CloudSavedEventId = PendingAutomaticStop != null ? (string)PendingAutomaticStop["event"]["event_id"] : _control.CloudEventId;
-                x.CloudSavedOperationSequence = LastAutomaticOperation != null ? (long?)LastAutomaticOperation["event"]["operation_sequence"] : _control.CloudBounded ? (long?)_control.CloudSequence : null;
+                x.CloudSavedOperationSequence = LastAutomaticOperation != null ? (long?)LastAutomaticOperation["event"]["operation_sequence"] : _control.CloudBounded ? _control.CloudSequence : null;
                 x.CloudSequenceSeen = AutomaticEnrolled ? (long)_automatic["cursor"] : _control.CloudSequenceSeen;
                 x.LocalGeneration = _credentialRevision;
                 x.SavedReceiptGeneration = _state.OperationGeneration;

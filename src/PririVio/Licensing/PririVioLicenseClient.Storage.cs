@@ -107,10 +107,10 @@ namespace PririVio.Licensing
                         && (expectedListenToken == null || expectedListenToken == CloudListenToken()))
                     {
                         LicenseTrace(http == null ? "http_transport_failure" : "http_reply", action, request,
-                            http == null ? (int?)null : http.StatusCode, action == "automatic-poll" || action == "events" || action == "discover");
+                            http == null ? null : http.StatusCode, action == "automatic-poll" || action == "events" || action == "discover");
                         _lastCloudAction = action; _lastCloudGeneration = revision;
                         _lastCloudRequestId = (string)request["request_id"];
-                        _lastCloudHttpStatusCode = http == null ? (int?)null : http.StatusCode;
+                        _lastCloudHttpStatusCode = http == null ? null : http.StatusCode;
                         _lastCloudAttemptUtc = DateTime.UtcNow;
                         _lastCloudAttemptCategory = http == null ? "transport_failure"
                             : http.StatusCode == 401 ? "operation_not_authenticated"

@@ -170,7 +170,7 @@ namespace PririVio.Licensing
             // The due time is the largest of 1000 ms, the requested delay and the time left until
             // the later back-off deadline. With now = 10000, retryAt = 70000 and delay = 1000, due
             // = 60000.
-            long due = Math.Max(1000L, Math.Max((long)delay, retryAt - now));
+            long due = Math.Max(1000L, Math.Max(delay, retryAt - now));
             // Timer.Change takes an int, so the delay is clamped to int.MaxValue ms.
             // _cloudRecoveryDue uses the clamped value so it matches the real fire time.
             int dueMs = (int)Math.Min(int.MaxValue, due);
