@@ -298,11 +298,11 @@ namespace PririVio.Licensing
 
         private void HandleRequest(TCPServer server, uint clientIndex, HttpRequest request, ClientRequestState state)
         {
-            string requestedPath = NormalizePath(request.Path);
+            string path = NormalizePath(request.Path);
             // The root and index.html only redirect to the licensing page. The Host and Origin
             // rules still apply first.
             if ((request.Method == "GET" || request.Method == "HEAD")
-                && (requestedPath.Length == 0 || requestedPath == "index.html"))
+                && (path.Length == 0 || path == "index.html"))
             {
                 if (LocalRequestError(request) != null)
                 {
@@ -334,7 +334,6 @@ namespace PririVio.Licensing
             }
 
             bool head = string.Equals(request.Method, "HEAD", StringComparison.OrdinalIgnoreCase);
-            string path = NormalizePath(request.Path);
             if (string.Equals(request.Method, "POST", StringComparison.OrdinalIgnoreCase))
             {
                 HandlePost(server, clientIndex, path, request, state);
