@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GalteNex.Tests
 {
-    /// <summary>One test a driver job (jobs.md 1-13), the driver hosted as the processor hosts it.</summary>
+    /// <summary>The driver's jobs, the driver hosted as the processor hosts it.</summary>
     public class DriverJobTests
     {
         private static string Message(object result) { return ((OperationResult)result).Message; }

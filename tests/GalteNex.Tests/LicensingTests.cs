@@ -11,7 +11,7 @@ using Xunit;
 
 namespace GalteNex.Tests
 {
-    /// <summary>One test a licensing job (jobs.md 15-19), through the running driver or the library's calls.</summary>
+    /// <summary>The licensing jobs, through the running driver or the library's calls.</summary>
     public class LicensingTests
     {
         internal static bool PageAnswers(int port = 48191)
